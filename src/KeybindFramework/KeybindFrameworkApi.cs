@@ -86,7 +86,7 @@ namespace KeybindFramework
                 var f = rec.Split(new[] { RawFieldSeparator }, StringSplitOptions.None);
                 string id          = f.Length > 0 ? f[0] : "";
                 string label       = f.Length > 1 ? f[1] : "";
-                KbType type        = f.Length > 2 && f[2] == "Modifier" ? KbType.ModifierOnly : KbType.Combo;
+                KbType type        = f.Length > 2 && f[2] == "Modifier" ? KbType.ModifierOnly : KbType.Shortcut;
                 string default_    = f.Length > 3 ? f[3] : "None";
                 string defaultSec  = f.Length > 4 && f[4].Length > 0 ? f[4] : null;
                 string category    = f.Length > 5 ? f[5] : "";

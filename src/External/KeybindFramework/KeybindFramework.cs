@@ -4,7 +4,7 @@ using Mafi.Localization;
 
 namespace KeybindFramework
 {
-    public enum KbType { Shortcut, Action }
+    public enum KbType { Shortcut, ModifierOnly }
     public enum KbCollisionPolicy { Conflict, AutoResolve }
     public enum KbSlot { Primary, Secondary }
 
