@@ -92,7 +92,7 @@ namespace KeybindFramework
                 string category    = f.Length > 5 ? f[5] : "";
                 string bundle      = f.Length > 6 && f[6].Length > 0 ? f[6] : "None";
                 string bundleGroup = f.Length > 7 ? f[7] : "";
-                list.Add(new KbBinding(id, label, type, default_, defaultSec, category, bundle, bundleGroup));
+                list.Add(new KbBinding(id, label, type, default_, group: category, defaultSecondary: defaultSec));
             }
             return list;
         }
