@@ -104,8 +104,14 @@ namespace Mafi.Unity.InputControl
         [Kb(KbCategory.Camera, "Rotate camera left")]
         public KeyBindings RotateCameraLeft = Keys(KeyBindingsMode.Displayed, KbCategory.Camera, KeyCode.Q);
 
+        [Kb(KbCategory.Camera, "Free camera", IgnoreConflicts = true)]
+        public KeyBindings FreeCamera = Keys(KeyBindingsMode.Displayed, KbCategory.Camera, KeyCode.E);
+
         [Kb(KbCategory.Tools, "Flip", IgnoreConflicts = true)]
         public KeyBindings Flip = Keys(KeyBindingsMode.Displayed, KbCategory.Tools, KeyCode.F);
+
+        [Kb(KbCategory.Tools, "Copy")]
+        public KeyBindings Copy = Keys(KeyBindingsMode.Displayed, KbCategory.Tools, KeyCode.C);
 
         private static KeyBindings Keys(KeyBindingsMode mode, KbCategory category, params KeyCode[] primary)
         {
