@@ -75,7 +75,6 @@ namespace Mafi.Localization
     {
         public readonly string Value;
         public LocStrFormatted(string value) { Value = value; }
-        public override string ToString() => Value;
     }
 
     public struct LocStr

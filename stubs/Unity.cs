@@ -67,8 +67,8 @@ namespace UnityEngine
 namespace UnityEngine.UIElements
 {
     public enum PickingMode { Position, Ignore }
-    public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
+    public enum TrickleDown { NoTrickleDown }
+    public enum MouseButton { LeftMouse, RightMouse }
 
     public abstract class MouseEventBase
     {
