@@ -15,7 +15,7 @@ namespace KeybindFramework
     /// </summary>
     public sealed class KeybindFrameworkMod : IMod, IDisposable
     {
-        private static Harmony m_harmony;
+        private static Harmony s_harmony;
         private static bool s_patchesApplied;
 
         public string Name { get { return "Keybind Framework"; } }
@@ -46,18 +46,18 @@ namespace KeybindFramework
             if (s_patchesApplied) return;
             s_patchesApplied = true;
 
-            // Localize first (loads Languages/*.txt from the mod folder) before any Label() fires.
+            // Localize first (loads translations/<language>.json from the mod folder) before any Label() fires.
             ModTranslation.Initialize(Manifest.RootDirectoryPath);
 
             // Load saved custom keybind overrides (keyed by mod folder) before any reads/register
             // calls; the on-disk file persists rebinds between runs.
             KeybindStore.Init(Manifest.RootDirectoryPath);
 
-            m_harmony = new Harmony("com.keybind-framework.mod");
-            EscapeHandlerGuard.Apply(m_harmony);
-            SettingsTabPatch.Apply(m_harmony);
-            ShortcutCaptureGuard.Apply(m_harmony);
-            KeybindCollisionInjector.Apply(m_harmony);
+            s_harmony = new Harmony("com.keybind-framework.mod");
+            EscapeHandlerGuard.Apply(s_harmony);
+            SettingsTabPatch.Apply(s_harmony);
+            ShortcutCaptureGuard.Apply(s_harmony);
+            KeybindCollisionInjector.Apply(s_harmony);
         }
 
         public void RegisterDependencies(DependencyResolverBuilder depBuilder, ProtosDb protosDb, bool gameWasLoaded) { }
@@ -67,8 +67,8 @@ namespace KeybindFramework
 
         public void Dispose()
         {
-            m_harmony?.UnpatchAll("com.keybind-framework.mod");
-            m_harmony = null;
+            s_harmony?.UnpatchAll("com.keybind-framework.mod");
+            s_harmony = null;
             s_patchesApplied = false;
         }
     }
