@@ -79,11 +79,8 @@ namespace KeybindFramework {
         tab.Members.Add(m);
       }
       foreach (var t in tabs) {
-        t.Members.Sort((a, b) => {
-          int c = string.Compare(a.DisplayName, b.DisplayName,
-                                 System.StringComparison.CurrentCultureIgnoreCase);
-          return c;
-        });
+        t.Members.Sort((a, b) => string.Compare(a.DisplayName, b.DisplayName,
+            System.StringComparison.CurrentCultureIgnoreCase));
       }
       tabs.Sort((a, b) => string.Compare(a.Title, b.Title,
           System.StringComparison.CurrentCultureIgnoreCase));
@@ -158,17 +155,16 @@ namespace KeybindFramework {
     private List<Section> BuildSections(TabGroup tab) {
       var sections = new List<Section>();
       foreach (var mod in tab.Members) {
-        var m = mod; // capture for closure
         bool bundled = tab.Bundled;
         sections.Add(new Section {
-          Weight = m.Bindings.Count,
+          Weight = mod.Bindings.Count,
           Build = col => {
             if (bundled) {
-              var t = new Title(ModTranslation.Loc(m.DisplayName));
+              var t = new Title(ModTranslation.Loc(mod.DisplayName));
               t.MarginTop(10.px());
               col.Add(t);
             }
-            BuildModBindings(col, m, groupAsTitle: !bundled);
+            BuildModBindings(col, mod, groupAsTitle: !bundled);
           },
         });
       }
@@ -304,8 +300,8 @@ namespace KeybindFramework {
       row.Add(primary);
       // A held gesture's only key lives on the primary slot, so its secondary
       // field is shown but cannot be bound.
-      Label secField = MakeSlotField(mod, b, KbSlot.Secondary, held, !held);
-      row.Add(secField);
+      Label secondaryField = MakeSlotField(mod, b, KbSlot.Secondary, held, !held);
+      row.Add(secondaryField);
       // Plain "Reset" clears the override (back to effective default).
       row.Add(new ButtonText(Button.General,
           ModTranslation.Loc("Reset"), () => ResetBinding(mod, b)));
@@ -316,7 +312,6 @@ namespace KeybindFramework {
       ((IComponentWithText)conflictLabel).SetTextOverflow(Mafi.Unity.UiToolkit.Component.TextOverflow.None);
       conflictLabel.SetVisible(false);
 
-      Label secondaryField = secField;
       System.Action refresh = () => {
         UpdateField(primary, mod, b, KbSlot.Primary);
         if (!held) UpdateField(secondaryField, mod, b, KbSlot.Secondary);
@@ -324,9 +319,9 @@ namespace KeybindFramework {
         if (held) return;
         // While either slot has an unapplied change the resolution is stale,
         // so the highlight and the note stay off.
-        bool captureActive = m_pending.ContainsKey(SlotKey(mod.ModId, b.Id, KbSlot.Primary))
-                             || m_pending.ContainsKey(SlotKey(mod.ModId, b.Id, KbSlot.Secondary));
-        if (captureActive) {
+        bool hasPending = m_pending.ContainsKey(SlotKey(mod.ModId, b.Id, KbSlot.Primary))
+                          || m_pending.ContainsKey(SlotKey(mod.ModId, b.Id, KbSlot.Secondary));
+        if (hasPending) {
           SetHighlight(secondaryField, false);
           conflictLabel.SetVisible(false);
         } else {
@@ -447,11 +442,11 @@ namespace KeybindFramework {
       style.borderLeftWidth = w;
       style.borderRightWidth = w;
       // Green, distinct from the red conflict note.
-      var brdr = new StyleColor(new UnityEngine.Color(0.42f, 0.85f, 0.46f));
-      style.borderTopColor = brdr;
-      style.borderBottomColor = brdr;
-      style.borderLeftColor = brdr;
-      style.borderRightColor = brdr;
+      var borderColor = new StyleColor(new UnityEngine.Color(0.42f, 0.85f, 0.46f));
+      style.borderTopColor = borderColor;
+      style.borderBottomColor = borderColor;
+      style.borderLeftColor = borderColor;
+      style.borderRightColor = borderColor;
     }
 
     private void RefreshAll() {
