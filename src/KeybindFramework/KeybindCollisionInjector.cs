@@ -52,9 +52,8 @@ namespace KeybindFramework
         {
             try
             {
-                var f = s_lookupField;
-                if (f == null) return;
-                var lookup = f.GetValue(mgr) as Dict<KeyCode, Lyst<KeyBinding>>;
+                if (s_lookupField == null) return;
+                var lookup = s_lookupField.GetValue(mgr) as Dict<KeyCode, Lyst<KeyBinding>>;
                 if (lookup == null) return;
 
                 foreach (var m in KeybindFrameworkApi.Snapshot())

@@ -82,9 +82,8 @@ namespace KeybindFramework
                 if (!File.Exists(path)) return;
                 try
                 {
-                    foreach (var raw in File.ReadAllLines(path))
+                    foreach (var line in File.ReadAllLines(path))
                     {
-                        var line = raw;
                         if (string.IsNullOrWhiteSpace(line) || line.TrimStart().StartsWith("#")) continue;
                         var eq = line.IndexOf('=');
                         if (eq <= 0) continue;
