@@ -13,14 +13,14 @@ namespace KeybindFramework {
                     return;
                 }
 
-                var ctor = windowType.GetConstructors(BindingFlags.Instance | BindingFlags.Public);
-                if (ctor == null || ctor.Length == 0) {
+                var ctors = windowType.GetConstructors(BindingFlags.Instance | BindingFlags.Public);
+                if (ctors == null || ctors.Length == 0) {
                     return;
                 }
 
                 var postfix = typeof(SettingsTabPatch).GetMethod(nameof(SettingsWindowPostfix),
                     BindingFlags.Public | BindingFlags.Static);
-                harmony.Patch(ctor[0], null, new HarmonyMethod(postfix));
+                harmony.Patch(ctors[0], null, new HarmonyMethod(postfix));
             } catch {
             }
         }
